@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using System.Linq;
 using System.Windows.Forms;
@@ -50,6 +51,22 @@ namespace SelviVik.Tests
                 Helpers.WaitFor(() => start.Enabled);
                 start.PerformClick();
                 Assert.Contains(Path.Combine(dir, "nothere.exe"), Find<Label>(f, null).Text);
+            }
+        }
+
+        [Fact]
+        public void Launcher_LinkButtonHandsAddressToBrowser()
+        {
+            string dir = Helpers.NewDir(), got = Path.Combine(dir, "url.txt");
+            Helpers.Script(Path.Combine(dir, "browser.sh"), "echo \"$1\" > \"" + got + ".tmp\" && mv \"" + got + ".tmp\" \"" + got + "\"");
+            Environment.SetEnvironmentVariable("BROWSER", Path.Combine(dir, "browser.sh"));
+            File.WriteAllText(Path.Combine(dir, "launcher.ini"), "[launcher]\nhome_url=https://example.com/home\n[update]\nlist=\n");
+            using (var f = new LauncherForm(dir))
+            {
+                f.Show();
+                Find<Button>(f, "官方網站").PerformClick();
+                Helpers.WaitFor(() => File.Exists(got));
+                Assert.Equal("https://example.com/home", File.ReadAllText(got).Trim());
             }
         }
 

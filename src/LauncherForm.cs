@@ -38,8 +38,6 @@ namespace SelviVik
             _status.BackColor = Color.Transparent;
             _status.ForeColor = Color.White;
             _bar.SetBounds(20, y - 35, w, 20);
-            _bar.Minimum = 0;
-            _bar.Maximum = 100;
             Controls.Add(_status);
             Controls.Add(_bar);
 

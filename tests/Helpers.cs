@@ -29,10 +29,10 @@ namespace SelviVik.Tests
                         w.Write(nameContent[i + 1]);
         }
 
-        /// <summary>寫可執行的 sh 腳本。</summary>
-        public static void Script(string path, string body)
+        /// <summary>寫可執行的 sh 腳本：把 command 的輸出整份寫入 output（先寫暫存檔再改名，不會讀到一半）。</summary>
+        public static void Script(string path, string command, string output)
         {
-            File.WriteAllText(path, "#!/bin/sh\n" + body + "\n");
+            File.WriteAllText(path, "#!/bin/sh\n" + command + " > \"" + output + ".tmp\" && mv \"" + output + ".tmp\" \"" + output + "\"\n");
             Process.Start("chmod", "+x \"" + path + "\"").WaitForExit();
         }
 

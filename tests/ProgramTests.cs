@@ -53,7 +53,7 @@ namespace SelviVik.Tests
             string dir = NewLauncherDir(), got = Path.Combine(dir, "got.bat");
             string pending = Path.Combine(dir, "launcher.exe.new"), target = Path.Combine(dir, "launcher.exe");
             File.WriteAllText(pending, "x");
-            Helpers.Script(Path.Combine(dir, "cmd.exe"), "cat \"$2\" > \"" + got + ".tmp\" && mv \"" + got + ".tmp\" \"" + got + "\"");
+            Helpers.Script(Path.Combine(dir, "cmd.exe"), "cat \"$2\"", got);
 
             RunLauncher(dir, "--update");
             Helpers.WaitFor(() => File.Exists(got));

@@ -20,7 +20,7 @@ namespace SelviVik.Tests
             string ran = Path.Combine(game, "ran.txt");
             Helpers.Zip(Path.Combine(src, "p1.zip"), "a.txt", "a");
             File.WriteAllText(Path.Combine(src, "patchlist.txt"), "1|p1.zip|0");
-            Helpers.Script(Path.Combine(game, "game.sh"), "echo \"$* $(pwd)\" > ran.tmp && mv ran.tmp ran.txt");
+            Helpers.Script(Path.Combine(game, "game.sh"), "echo \"$* $(pwd)\"", ran);
             File.WriteAllText(Path.Combine(dir, "launcher.ini"),
                 "[launcher]\ngame_dir=" + game + "\ngame_exe=game.sh\ngame_args=-x 7\n[update]\nbaseurl=" + src + "\n");
 
@@ -58,7 +58,7 @@ namespace SelviVik.Tests
         public void Launcher_LinkButtonHandsAddressToBrowser()
         {
             string dir = Helpers.NewDir(), got = Path.Combine(dir, "url.txt");
-            Helpers.Script(Path.Combine(dir, "browser.sh"), "echo \"$1\" > \"" + got + ".tmp\" && mv \"" + got + ".tmp\" \"" + got + "\"");
+            Helpers.Script(Path.Combine(dir, "browser.sh"), "echo \"$1\"", got);
             Environment.SetEnvironmentVariable("BROWSER", Path.Combine(dir, "browser.sh"));
             File.WriteAllText(Path.Combine(dir, "launcher.ini"), "[launcher]\nhome_url=https://example.com/home\n[update]\nlist=\n");
             using (var f = new LauncherForm(dir))

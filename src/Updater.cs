@@ -167,7 +167,7 @@ namespace SelviVik
         ///  1) 若所有条目都在同一个顶层目录下，且该目录名不在已知的游戏目录/文件名中，
         ///     视为「外层包裹目录」剥掉它。
         ///  2) 否则按原路径直接写入，不剥层。
-        /// 含 ".." 的条目会被跳过。
+        /// 含 ".." 的条目与绝对路径条目会被跳过。
         /// 返回总共解压（写入）的文件数。
         /// </summary>
         private static int ExtractZip(string zipPath, string outDir, string[] knownRoots)
@@ -220,7 +220,7 @@ namespace SelviVik
                         name = name.Substring(wrapperToStrip.Length + 1);
 
                     if (name.Length == 0) continue;
-                    if (name.Contains("..")) continue; // 防止路径穿越
+                    if (name.Contains("..") || Path.IsPathRooted(name)) continue; // 防止路径穿越
 
                     string dst = Path.Combine(outDir, name.Replace('/', Path.DirectorySeparatorChar));
                     string dstDir = Path.GetDirectoryName(dst);

@@ -24,7 +24,8 @@ namespace SelviVik.Tests
         {
             string src = Helpers.NewDir(), game = Helpers.NewDir();
             Helpers.Zip(Path.Combine(src, "p1.zip"), "v1/GameData/a.txt", "a", "v1/launcher.exe", "old");
-            Helpers.Zip(Path.Combine(src, "p2.zip"), "launcher.exe", "new");
+            string outside = Path.Combine(Helpers.NewDir(), "out.txt");
+            Helpers.Zip(Path.Combine(src, "p2.zip"), "launcher.exe", "new", outside, "x");
             File.WriteAllText(Path.Combine(src, "list.txt"), "2|p2.zip|1\n# 註解\n1|p1.zip|0\n");
 
             var status = Run(new Updater(game, src, "list.txt", "ver.dat"));
@@ -32,6 +33,7 @@ namespace SelviVik.Tests
             Assert.False(File.Exists(Path.Combine(game, "launcher.exe")));
             Assert.Equal("new", File.ReadAllText(Path.Combine(game, "launcher.exe.new")));
             Assert.Equal("2", File.ReadAllText(Path.Combine(game, "ver.dat")));
+            Assert.False(File.Exists(outside));
             Assert.Equal("更新成功", status[status.Count - 1]);
 
             // 已是最新版本：不再套用

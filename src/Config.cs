@@ -85,7 +85,7 @@ namespace SelviVik
         public IniFile(string path)
         {
             if (!File.Exists(path)) return;
-            string[] lines = File.ReadAllLines(path, Encoding.Default);
+            string[] lines = File.ReadAllLines(path, Encoding.UTF8);
             string curSec = "";
             foreach (string raw in lines)
             {

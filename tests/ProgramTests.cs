@@ -19,6 +19,7 @@ namespace SelviVik.Tests
             var psi = new ProcessStartInfo("mono", "\"" + Path.Combine(dir, "launcher.exe") + "\" " + args);
             psi.UseShellExecute = false;
             psi.EnvironmentVariables["PATH"] = dir + ":" + psi.EnvironmentVariables["PATH"];
+            psi.EnvironmentVariables["LC_ALL"] = "C"; // 非 UTF-8 語系：Encoding.Default 不是 UTF-8
             using (var p = Process.Start(psi))
                 Assert.True(p.WaitForExit(60000));
         }
@@ -26,7 +27,8 @@ namespace SelviVik.Tests
         [Fact]
         public void Update_WritesLog()
         {
-            string dir = NewLauncherDir(), src = Helpers.NewDir();
+            string dir = NewLauncherDir(), src = Path.Combine(Helpers.NewDir(), "更新");
+            Directory.CreateDirectory(src);
             Helpers.Zip(Path.Combine(src, "p1.zip"), "a.txt", "a");
             File.WriteAllText(Path.Combine(src, "patchlist.txt"), "1|p1.zip|0");
             File.WriteAllText(Path.Combine(dir, "launcher.ini"), "[update]\nbaseurl=" + src + "\n");

@@ -33,6 +33,9 @@ namespace SelviVik
                 sb.AppendLine("  if not exist \"" + pending + "\" goto done");
                 sb.AppendLine("  timeout /t 1 /nobreak >nul");
                 sb.AppendLine(")");
+                // Reached only when all 15 moves failed: deletes the pending file, so the old
+                // launcher started below runs instead of handing it to a new batch again.
+                sb.AppendLine("del \"" + pending + "\" >nul 2>nul");
                 sb.AppendLine(":done");
                 // Runs after the loop ends either way, so it starts whatever launcher.exe is there
                 // if all 15 moves failed.

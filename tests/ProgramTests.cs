@@ -59,7 +59,9 @@ namespace SelviVik.Tests
 
             RunLauncher(dir, "--update");
             Helpers.WaitFor(() => File.Exists(got));
-            Assert.Contains("move /y \"" + pending + "\" \"" + target + "\"", File.ReadAllText(got));
+            string batch = File.ReadAllText(got);
+            Assert.Contains("move /y \"" + pending + "\" \"" + target + "\"", batch);
+            Assert.Contains("del \"" + pending + "\"", batch); // 十五次都移不成時不再交給新批次
             Assert.False(File.Exists(Path.Combine(dir, "updater_log.txt")));
         }
     }

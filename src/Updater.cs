@@ -306,7 +306,7 @@ namespace SelviVik
                                 int bd = basePct + (int)(a2.ProgressPercentage * (100.0 / total) / 100.0);
                                 Progress(Math.Min(99, bd));
                             };
-                            wc.DownloadFile(src, local_zip);
+                            wc.DownloadFileTaskAsync(src, local_zip).GetAwaiter().GetResult();
                         }
                     }
                     else

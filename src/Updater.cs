@@ -301,10 +301,10 @@ namespace SelviVik
                         {
                             wc.Headers.Add("User-Agent", "SelviVikLauncher/1.0");
                             int basePct = done * 100 / total;
-                            wc.DownloadProgressChanged += delegate(object o, DownloadProgressChangedEventArgs a2)
+                            wc.DownloadProgressChanged += delegate(object o, DownloadProgressChangedEventArgs args)
                             {
-                                int bd = basePct + (int)(a2.ProgressPercentage * (100.0 / total) / 100.0);
-                                Progress(Math.Min(99, bd));
+                                int pct = basePct + (int)(args.ProgressPercentage * (100.0 / total) / 100.0);
+                                Progress(Math.Min(99, pct));
                             };
                             wc.DownloadFileTaskAsync(src, local_zip).GetAwaiter().GetResult();
                         }

@@ -46,7 +46,7 @@ namespace SelviVik
             c.UpdateBaseUrl = iniFile.Get("update", "baseurl", c.UpdateBaseUrl);
             c.UpdateList = iniFile.Get("update", "list", iniFile.Get("update", "manifest", c.UpdateList));
             c.LocalVersionFile = iniFile.Get("update", "localver", c.LocalVersionFile);
-            c.KeepLauncherTop = iniFile.GetBool("launcher", "keep_top", true);
+            c.KeepLauncherTop = iniFile.GetBool("launcher", "keep_top", c.KeepLauncherTop);
             return c;
         }
 

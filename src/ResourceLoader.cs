@@ -7,7 +7,7 @@ namespace SelviVik
 {
     internal static class ResourceLoader
     {
-        private static System.Reflection.Assembly asm = typeof(ResourceLoader).Assembly;
+        private static Assembly asm = typeof(ResourceLoader).Assembly;
 
         public static Bitmap Load(string res)
         {
